@@ -58,7 +58,7 @@ public partial class ScriptsWindow : Window
         _m.Library.Changed += () => { RefreshList(); RefreshEditor(); };
         _m.Library.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(ScriptLibrary.ActiveScriptId))
+            if (e.PropertyName == nameof(LibraryStore.ActiveScriptId))
             {
                 // Only the active script moved, so the list keeps its rows and just moves the
                 // selection; the editor reloads because it shows the active script.
