@@ -23,8 +23,10 @@ public sealed class App : Application
     public PrompterWindow Prompter { get; private set; } = null!;
 
     TrayIcon? _tray;
-    ScriptsWindow? _scripts;
-    PlanWindow? _plan;
+
+    /// <summary>The open Scripts and Plan windows, one of each at most.</summary>
+    public ScriptsWindow? Scripts { get; private set; }
+    public PlanWindow? PlanView { get; private set; }
 
     public override void Initialize()
     {
@@ -179,24 +181,24 @@ public sealed class App : Application
 
     public void ShowScripts()
     {
-        if (_scripts is null)
+        if (Scripts is null)
         {
-            _scripts = new ScriptsWindow(Models);
-            _scripts.Closed += (_, _) => _scripts = null;
+            Scripts = new ScriptsWindow(Models);
+            Scripts.Closed += (_, _) => Scripts = null;
         }
-        _scripts.Show();
-        _scripts.Activate();
+        Scripts.Show();
+        Scripts.Activate();
     }
 
     public void ShowPlan()
     {
-        if (_plan is null)
+        if (PlanView is null)
         {
-            _plan = new PlanWindow(Models);
-            _plan.Closed += (_, _) => _plan = null;
+            PlanView = new PlanWindow(Models);
+            PlanView.Closed += (_, _) => PlanView = null;
         }
-        _plan.Show();
-        _plan.Activate();
+        PlanView.Show();
+        PlanView.Activate();
     }
 
     void RefreshTray()
