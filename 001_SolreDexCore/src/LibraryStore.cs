@@ -108,13 +108,13 @@ public sealed class LibraryStore : ObservableObject
     {
         var body = string.Join("\n\n", notes.Select(n => n.Notes).Where(n => n.Length > 0));
         var existing = _scripts.FirstOrDefault(s => s.IsDeck &&
-            (deckPath is not null ? s.DeckPath == deckPath : s.DeckPath is null && s.Title == name));
+            (deckPath is not null ? s.DeckPath == deckPath : s.Title == name));
         var deck = (existing ?? new Script { Title = name }) with
         {
             Body = body,
             Slides = notes.ToList(),
             DeckSource = source,
-            DeckPath = deckPath,
+            DeckPath = deckPath ?? existing?.DeckPath,
             UpdatedAt = DateTimeOffset.Now,
         };
         if (existing is null) _scripts.Insert(0, deck);

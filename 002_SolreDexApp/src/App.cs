@@ -62,9 +62,11 @@ public sealed class App : Application
         var models = new SpeechModels(AppPaths.Models);
         var words = new WordTracker(models);
         var voice = new VoiceActivityEngine(settings, platform.Microphone, words, deck);
+        // With voice follow the text moves only while the speaker talks: to each recognised
+        // word while the tracker listens, else at the set speed.
         var engine = new ScrollEngine(settings, plan)
         {
-            MayMove = () => !settings.VoiceFollow || voice.Talking,
+            MayMove = () => !settings.VoiceFollow || (voice.Talking && words.Status != WordTracker.TrackerStatus.Listening),
         };
         engine.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ScrollEngine.IsPlaying)) voice.SetPlaying(engine.IsPlaying); };
         engine.Restarted += words.Restart;

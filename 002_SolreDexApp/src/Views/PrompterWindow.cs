@@ -35,6 +35,7 @@ public partial class PrompterWindow : Window
     private bool? _dismissedSpent;
     private string? _dismissedShareApp;
     private bool _stealthApplied;
+    private bool _placed;
 
     public PrompterWindow(AppModels models)
     {
@@ -69,7 +70,7 @@ public partial class PrompterWindow : Window
             {
                 Classes = { "swatch" },
                 Tag = colour,
-                Content = new Ellipse { Width = 14, Height = 14, Fill = Avalonia.Media.Brush.Parse(colour) },
+                Content = new Ellipse { Width = 14, Height = 14, StrokeThickness = 2, Fill = Avalonia.Media.Brush.Parse(colour) },
                 [ToolTip.TipProperty] = "Text colour",
             };
             swatch.Click += (_, _) => settings.TextColor = colour;
@@ -119,7 +120,9 @@ public partial class PrompterWindow : Window
         {
             if (e.Property == IsVisibleProperty) _m.Voice.PrompterVisible = IsVisible;
         };
-        Opened += (_, _) => { PlaceAtTop(); ApplyStealth(); };
+        Opened += (_, _) => ApplyStealth();
+        // Placed once; after that the window stays where the speaker drags it.
+        Opened += (_, _) => { if (!_placed) PlaceAtTop(); _placed = true; };
 
         ScriptText.Text = _m.Deck.PromptText;
         SyncStyle();
@@ -136,13 +139,14 @@ public partial class PrompterWindow : Window
 
     public Action? PlanRequested { get; set; }
 
-    private static object BuildSliderTrackFill(IServiceProvider? _) => Branding.Accent;
+    // The sliders' tracks, in the accent colour: faint at rest, stronger under the pointer.
+    private static object BuildSliderTrackFill(IServiceProvider? _) => AccentAt(0x4D);
 
-    private static object BuildSliderTrackFillPointerOver(IServiceProvider? _) =>
-        new SolidColorBrush(Color.FromRgb(94, 237, 176));
+    private static object BuildSliderTrackFillPointerOver(IServiceProvider? _) => AccentAt(0x73);
 
-    private static object BuildSliderTrackFillPressed(IServiceProvider? _) =>
-        new SolidColorBrush(Color.FromRgb(38, 196, 129));
+    private static object BuildSliderTrackFillPressed(IServiceProvider? _) => AccentAt(0x99);
+
+    private static IBrush AccentAt(byte alpha) => new SolidColorBrush(Branding.AccentColor, alpha / 255d);
 
     /// <summary>
     /// Every control is a named member of the generated tree; these fetch them from its scope.
@@ -277,7 +281,7 @@ public partial class PrompterWindow : Window
         ScriptText.Foreground = Avalonia.Media.Brush.Parse(s.TextColor);
         Backdrop.Opacity = s.PanelOpacity;
         foreach (var swatch in SwatchRow.Children.OfType<Button>())
-            ((Ellipse)swatch.Content!).Stroke = (string?)swatch.Tag == s.TextColor ? Brushes.White : null;
+            ((Ellipse)swatch.Content!).Stroke = (string?)swatch.Tag == s.TextColor ? Branding.Accent : null;
     }
 
     private void SyncRun()
