@@ -25,7 +25,7 @@ public class PlanWindowTests
         Assert.Equal(0.74, window.UsageBar.Value, 2);
         Assert.Equal("$24", window.YearlyPrice.Text);
 
-        window.YearlyButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        TestApp.Click(window.YearlyButton);
         Assert.Contains("SHELL open https://vendor.example/buy?plan=yearly&from=plan%20window&prices=2", TestApp.Log());
 
         // Deleting the file copy refunds nothing: the mirror in the second folder keeps the count.

@@ -7,14 +7,12 @@ using SolreDex.App.Services;
 using SolreDex.App.Views;
 using SolreDex.Core;
 
+using static SolreDex.Tests.App.TestApp;
+
 namespace SolreDex.Tests.App;
 
 public class PrompterWindowTests
 {
-    static T Part<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
-
-    static void Click(Window w, string name) => Part<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     static PrompterWindow Open(SolreDex.App.AppModels m)
     {
         var window = new PrompterWindow(m);
@@ -92,7 +90,7 @@ public class PrompterWindowTests
         Part<Slider>(window, "StyleSizeSlider").Value = 48;
         Part<Slider>(window, "StyleOpacitySlider").Value = 0.4;
         var swatches = Part<StackPanel>(window, "SwatchRow").Children.OfType<Button>().ToList();
-        swatches[2].RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Click(swatches[2]);
 
         var text = Part<TextBlock>(window, "ScriptText");
         Assert.Equal(48, text.FontSize);

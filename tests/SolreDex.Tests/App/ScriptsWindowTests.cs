@@ -6,12 +6,12 @@ using Avalonia.LogicalTree;
 using SolreDex.App.Views;
 using SolreDex.Core;
 
+using static SolreDex.Tests.App.TestApp;
+
 namespace SolreDex.Tests.App;
 
 public class ScriptsWindowTests
 {
-    static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     /// <summary>Answers the open confirm dialog with the button of that name.</summary>
     static void Answer(Window owner, string choice)
     {

@@ -5,14 +5,12 @@ using SolreDex.App.Platform;
 using SolreDex.App.Views;
 using SolreDex.Core;
 
+using static SolreDex.Tests.App.TestApp;
+
 namespace SolreDex.Tests.App;
 
 public class SlidesAndSharingTests
 {
-    static T Part<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
-
-    static void Click(Window w, string name) => Part<Button>(w, name).RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-
     [AvaloniaFact]
     public async Task TheDeckFollowsTheSlideshowAndStepsByHandUntilTheNextSlide()
     {

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using SolreDex.App;
@@ -42,6 +43,13 @@ public static class TestApp
     };
 
     public static void Run() => Dispatcher.UIThread.RunJobs();
+
+    public static T Part<T>(Window w, string name) where T : Control => w.FindControl<T>(name)!;
+
+    public static void Click(Button button) =>
+        button.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+
+    public static void Click(Window w, string name) => Click(Part<Button>(w, name));
 
     public static string Log() => File.Exists(AppLog.Path) ? File.ReadAllText(AppLog.Path) : "";
 }
