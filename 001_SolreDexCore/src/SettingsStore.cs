@@ -10,7 +10,7 @@ public sealed class SettingsStore : ObservableObject
 {
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
-    readonly string? _path;
+    readonly string _path;
     Values _v = new();
 
     /// <summary>What is written to disk; missing fields keep their defaults.</summary>
@@ -30,13 +30,12 @@ public sealed class SettingsStore : ObservableObject
         public string? ActivationToken { get; init; }
     }
 
-    /// <param name="path">Null keeps the settings in memory only.</param>
-    public SettingsStore(string? path)
+    public SettingsStore(string path)
     {
         _path = path;
         try
         {
-            if (path is not null && File.Exists(path))
+            if (File.Exists(path))
                 _v = JsonSerializer.Deserialize<Values>(File.ReadAllText(path), Json) ?? new();
         }
         catch (JsonException) { }
@@ -57,12 +56,9 @@ public sealed class SettingsStore : ObservableObject
     {
         if (EqualityComparer<T>.Default.Equals(old, value)) return;
         _v = next;
-        if (_path is not null)
-        {
-            var dir = Path.GetDirectoryName(_path);
-            if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-            AtomicFile.Write(_path, JsonSerializer.Serialize(_v, Json));
-        }
+        var dir = Path.GetDirectoryName(_path);
+        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
+        AtomicFile.Write(_path, JsonSerializer.Serialize(_v, Json));
         Raise(name);
     }
 }

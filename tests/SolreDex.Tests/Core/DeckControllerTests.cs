@@ -6,13 +6,14 @@ public sealed class DeckControllerTests : IDisposable
 {
     readonly string _dir = Directory.CreateTempSubdirectory("solredex-deck").FullName;
     readonly LibraryStore _library;
-    readonly SettingsStore _settings = new(null);
+    readonly SettingsStore _settings;
     readonly FakeSlides _live = new();
     readonly DeckController _deck;
 
     public DeckControllerTests()
     {
         _library = new LibraryStore(Path.Combine(_dir, "scripts.json"));
+        _settings = new SettingsStore(Path.Combine(_dir, "settings.json"));
         _deck = new DeckController(_library, _settings, _live);
     }
 
