@@ -134,8 +134,6 @@ public sealed class LibraryStore : ObservableObject
 
     void Save()
     {
-        var dir = System.IO.Path.GetDirectoryName(_path);
-        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         AtomicFile.Write(_path, JsonSerializer.Serialize(new Document(_scripts, _activeScriptId), Json));
         Changed?.Invoke();
     }

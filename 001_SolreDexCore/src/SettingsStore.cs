@@ -56,8 +56,6 @@ public sealed class SettingsStore : ObservableObject
     {
         if (EqualityComparer<T>.Default.Equals(old, value)) return;
         _v = next;
-        var dir = Path.GetDirectoryName(_path);
-        if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
         AtomicFile.Write(_path, JsonSerializer.Serialize(_v, Json));
         Raise(name);
     }

@@ -18,9 +18,6 @@ public sealed class FolderSecureStore : ISecureStore
         return File.Exists(path) ? File.ReadAllBytes(path) : null;
     }
 
-    public void Write(string key, byte[] data)
-    {
-        Directory.CreateDirectory(_folder);
+    public void Write(string key, byte[] data) =>
         AtomicFile.Write(Path.Combine(_folder, key), System.Text.Encoding.UTF8.GetString(data));
-    }
 }

@@ -51,7 +51,6 @@ public sealed class PlanCoordinator : ObservableObject
     {
         null => "No limit",
         0 => $"All {FreeMinutes} free minutes used",
-        1 => $"1 of {FreeMinutes} free minutes left",
         { } left => $"{left} of {FreeMinutes} free minutes left",
     };
 
@@ -60,8 +59,8 @@ public sealed class PlanCoordinator : ObservableObject
     {
         get
         {
+            // Pro has no allowance, so it can always start and is never low.
             var plan = Plan;
-            if (IsPro) return null;
             if (!plan.CanStart)
                 return $"You've used this month's {FreeMinutes} free minutes. They come back on {RefreshDayText}, or go Pro for no limit.";
             if (plan.IsLow) return $"{MinutesText} this month.";

@@ -34,10 +34,10 @@ public sealed class VoiceActivityEngine : ObservableObject, IDisposable
         _words = words;
         _deck = deck;
         Demand.VoiceFollow = settings.VoiceFollow;
-        _watch = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Background, (_, _) => Watch(ScrollEngine.Now));
-        _linger = new DispatcherTimer { IsEnabled = false };
+        _watch = new DispatcherTimer(DispatcherPriority.Background) { Interval = TimeSpan.FromSeconds(1) };
+        _watch.Tick += (_, _) => Watch(ScrollEngine.Now);
+        _linger = new DispatcherTimer();
         _linger.Tick += (_, _) => { _linger.Stop(); Refresh(ScrollEngine.Now); };
-        _watch.Stop();
         mic.Samples += OnSamples;
         settings.PropertyChanged += (_, e) =>
         {
@@ -81,7 +81,7 @@ public sealed class VoiceActivityEngine : ObservableObject, IDisposable
         var need = Demand.NeedAt(now);
         if (need != MicDemand.Need.Off && !_mic.IsCapturing)
         {
-            if (_mic.Start()) { _watchdog.Opened(now); _watch.Start(); }
+            if (_mic.Start()) { lock (_gate) _watchdog.Opened(now); _watch.Start(); }
             else AppLog.Write("SolreDex VOICE no microphone");
         }
         else if (need == MicDemand.Need.Off && _mic.IsCapturing)
@@ -92,9 +92,7 @@ public sealed class VoiceActivityEngine : ObservableObject, IDisposable
         }
         if (need == MicDemand.Need.Listen && _need != MicDemand.Need.Listen) StartWords();
         else if (need != MicDemand.Need.Listen && _need == MicDemand.Need.Listen) _words.Stop();
-        if (need != _need) AppLog.Write("SolreDex VOICE {0}", need);
-        _need = need;
-        Raise(nameof(Need));
+        if (Set(ref _need, need, nameof(Need))) AppLog.Write("SolreDex VOICE {0}", need);
 
         // The linger after a stop ends by itself: look again when it does.
         _linger.Stop();
