@@ -32,6 +32,10 @@ public partial class PrompterWindow : Window
     private static readonly IBrush Dim = new SolidColorBrush(Color.FromArgb(128, 255, 255, 255));
 
     private readonly AppModels _m;
+
+    /// <summary>Moves the text without a layout pass: re-arranging a long text on every tick
+    /// keeps the UI thread from input.</summary>
+    private readonly TranslateTransform _scroll = new();
     private bool? _dismissedSpent;
     private string? _dismissedShareApp;
     private bool _stealthApplied;
@@ -42,6 +46,7 @@ public partial class PrompterWindow : Window
         _m = models;
         Populate(null!, this);
         Icon = Branding.WindowIcon;
+        ScriptText.RenderTransform = _scroll;
 
         var engine = _m.Engine;
         var settings = _m.Settings;
@@ -253,7 +258,7 @@ public partial class PrompterWindow : Window
         Place();
     }
 
-    private void Place() => Canvas.SetTop(ScriptText, TextCanvas.Bounds.Height * ReadingLine - _m.Engine.Offset);
+    private void Place() => _scroll.Y = TextCanvas.Bounds.Height * ReadingLine - _m.Engine.Offset;
 
     private void PlaceAtTop()
     {

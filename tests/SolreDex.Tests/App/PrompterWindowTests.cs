@@ -28,7 +28,8 @@ public class PrompterWindowTests
         var window = Open(m);
         var text = Part<TextBlock>(window, "ScriptText");
         Assert.Equal(m.Library.ActiveBody, text.Text);
-        double top = Canvas.GetTop(text);
+        var shift = (TranslateTransform)text.RenderTransform!;
+        double top = shift.Y;
 
         Click(window, "PlayButton");
         var t = ScrollEngine.Now;
@@ -43,14 +44,15 @@ public class PrompterWindowTests
 
         for (double s = 3.2; s < 4.2; s += 0.1) m.Engine.Tick(t + s);
         Assert.Equal(m.Settings.Speed * 1.0, m.Engine.Offset, 0);
-        Assert.Equal(top - m.Engine.Offset, Canvas.GetTop(text), 3);
+        Assert.Equal(top - m.Engine.Offset, shift.Y, 3);
+        Assert.True(Part<Canvas>(window, "TextCanvas").IsArrangeValid); // no layout pass a tick
         Assert.Equal("scrolling", Part<TextBlock>(window, "StatusLabel").Text);
         Assert.InRange(m.Plan.Service.Usage.Seconds, 0.8, 1.1);
 
         m.Engine.SpeedUp();
         Assert.Equal(50, m.Settings.Speed);
         m.Engine.BackToTop();
-        Assert.Equal(top, Canvas.GetTop(text), 3);
+        Assert.Equal(top, shift.Y, 3);
 
         // Nothing moves while paused, and a long stillness ends the run.
         m.Engine.MayMove = () => false;
