@@ -50,7 +50,7 @@ public sealed class PlanCoordinator : ObservableObject
     public string MinutesText => Plan.MinutesLeft switch
     {
         null => "No limit",
-        0 => $"All {FreeMinutes} free minutes used",
+        _ when !Plan.CanStart => $"All {FreeMinutes} free minutes used",
         { } left => $"{left} of {FreeMinutes} free minutes left",
     };
 

@@ -70,7 +70,10 @@ public class PrompterWindowTests
         Assert.True(Part<Button>(window, "CountdownChip").IsVisible);
         Assert.Equal("4 min left", Part<TextBlock>(window, "CountdownChipText").Text);
 
-        m.Plan.Service.Meter.AddSeconds(240);
+        m.Plan.Service.Meter.AddSeconds(210);
+        m.Plan.UsageChanged();
+        Assert.Equal("0 of 30 free minutes left this month.", Part<TextBlock>(window, "PlanNoticeText").Text);
+        m.Plan.Service.Meter.AddSeconds(30);
         m.Plan.UsageChanged();
         Click(window, "PlanNoticeClose");
         Click(window, "PlayButton");
