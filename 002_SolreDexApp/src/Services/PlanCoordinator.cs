@@ -33,7 +33,9 @@ public sealed class PlanCoordinator : ObservableObject
         _platform = platform;
         Service = new PlanService(policy, meter);
         _verifier = new LicenseVerifier(LicensePublicKey);
-        _activation = new ActivationClient(new Uri(policy.ActivationURL));
+        // A link that isn't absolute, as from a broken override, falls back to the built-in one.
+        _activation = new ActivationClient(Uri.TryCreate(policy.ActivationURL, UriKind.Absolute, out var url)
+            ? url : new Uri(PolicyConfig.Default.ActivationURL));
         Restore();
     }
 

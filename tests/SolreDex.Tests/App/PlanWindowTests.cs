@@ -14,7 +14,7 @@ public class PlanWindowTests
     public void TheWindowShowsTheMinutesLeftThePolicysPricesAndItsCheckoutLinks()
     {
         TestApp.Fresh();
-        File.WriteAllText(AppPaths.PolicyOverride, """{"freeMinutesPerMonth": 20, "prices": {"yearly": 24}}""");
+        File.WriteAllText(AppPaths.PolicyOverride, """{"freeMinutesPerMonth": 20, "prices": {"yearly": 24}, "activationURL": "licensing server"}""");
         var m = SolreDex.App.App.BuildModels(TestApp.Platform());
         m.Plan.Service.Meter.AddSeconds(5 * 60 + 10);
         m.Plan.Service.Meter.Flush();
