@@ -100,6 +100,8 @@ public sealed class App : Application
         Prompter.MenuRequested = Menu;
         Prompter.ScriptsRequested = ShowScripts;
         Prompter.PlanRequested = ShowPlan;
+        // However the prompter is shown or hidden, the tray's Show/Hide row follows.
+        Prompter.PropertyChanged += (_, e) => { if (e.Property == Visual.IsVisibleProperty) RefreshTray(); };
         Prompter.Show();
 
         _tray = new TrayIcon { Icon = Branding.TrayIcon(platform.Shell.LightTaskbar), ToolTipText = "SolreDex" };
@@ -178,7 +180,6 @@ public sealed class App : Application
     {
         if (Prompter.IsVisible) Prompter.Hide();
         else Prompter.Show();
-        RefreshTray();
     }
 
     public void ShowScripts()

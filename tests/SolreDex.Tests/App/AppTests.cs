@@ -1,4 +1,5 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using SolreDex.App;
 using SolreDex.Core;
@@ -17,12 +18,15 @@ public class AppTests
         Assert.True(app.Prompter.IsVisible);
         Assert.Equal(m.Library.ActiveBody, m.Deck.PromptText);
 
-        // A second launch forwards its link through the single-instance pipe.
+        // A second launch forwards its link through the single-instance pipe; the tray's row follows.
+        string? TrayRow() => ((NativeMenuItem)TrayIcon.GetIcons(app)![0].Menu!.Items[1]).Header;
         app.Prompter.Hide();
+        Assert.Equal("Show prompter", TrayRow());
         Assert.True(SingleInstance.TryAcquire([]));
         Assert.False(SingleInstance.TryAcquire(["solredex://show"]));
         for (int i = 0; i < 50 && !app.Prompter.IsVisible; i++) { Thread.Sleep(20); TestApp.Run(); }
         Assert.True(app.Prompter.IsVisible);
+        Assert.Equal("Hide prompter", TrayRow());
 
         app.HandleUrl("solredex://activate?key=TT1.abc.def");
         Assert.NotNull(app.PlanView);
