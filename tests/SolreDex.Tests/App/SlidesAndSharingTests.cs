@@ -20,8 +20,15 @@ public class SlidesAndSharingTests
         var m = TestApp.Fresh(TestApp.Platform(powerPoint: new FilePowerPoint(pptx)));
         var window = new PrompterWindow(m);
         window.Show();
-        var deck = await m.Platform.PowerPoint.ActivePresentationAsync();
-        m.Library.ImportPptx(deck.LocalPath!, source: "PowerPoint");
+        // Imported live with unsaved changes, then again once saved: both routes update one deck.
+        var scripts = new ScriptsWindow(m);
+        scripts.Show();
+        File.WriteAllText(pptx + ".unsaved", "");
+        scripts.ImportOpenPptItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        for (int i = 0; i < 50 && !m.Library.Scripts.Any(s => s.IsDeck); i++) { Thread.Sleep(20); TestApp.Run(); }
+        File.Delete(pptx + ".unsaved");
+        scripts.ImportOpenPptItem.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        Assert.Single(m.Library.Scripts, s => s.IsDeck);
 
         File.WriteAllText(pptx + ".slide", "2");
         await m.SlideSync.PollAsync();
