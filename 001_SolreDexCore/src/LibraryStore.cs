@@ -99,13 +99,15 @@ public sealed class LibraryStore : ObservableObject
     public Guid ImportPptx(string path, string? source = null)
     {
         var notes = PptxReader.Read(path);
-        var full = System.IO.Path.GetFullPath(path);
         return AddDeck(System.IO.Path.GetFileNameWithoutExtension(path), notes,
-            source ?? System.IO.Path.GetFileName(path), full);
+            source ?? System.IO.Path.GetFileName(path), path);
     }
 
+    /// <summary>A deck from the same presentation file (matched by full path), or else of the
+    /// same name, is updated rather than added again.</summary>
     public Guid AddDeck(string name, IReadOnlyList<SlideNote> notes, string source = "PowerPoint", string? deckPath = null)
     {
+        deckPath = deckPath is null ? null : System.IO.Path.GetFullPath(deckPath);
         var body = string.Join("\n\n", notes.Select(n => n.Notes).Where(n => n.Length > 0));
         var existing = _scripts.FirstOrDefault(s => s.IsDeck &&
             (deckPath is not null ? s.DeckPath == deckPath : s.Title == name));

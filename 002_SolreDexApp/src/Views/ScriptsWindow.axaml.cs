@@ -397,8 +397,7 @@ public partial class ScriptsWindow : Window
                     "That PowerPoint presentation has no speaker notes on any slide.");
                 return;
             }
-            _m.Library.AddDeck(System.IO.Path.GetFileNameWithoutExtension(deck.Name), notes, source: "PowerPoint",
-                deckPath: deck.LocalPath is null ? null : System.IO.Path.GetFullPath(deck.LocalPath));
+            _m.Library.AddDeck(System.IO.Path.GetFileNameWithoutExtension(deck.Name), notes, source: "PowerPoint", deckPath: deck.LocalPath);
             AppLog.Write("SolreDex IMPORT_PPT ok (live) slides={0} doc={1}", notes.Count, deck.Name);
         }
         catch (Exception ex)
