@@ -165,7 +165,7 @@ public sealed class App : Application
             MenuEntry.Separator,
             new() { Title = "Show log", Action = () => m.Platform.Shell.RevealInFileManager(AppLog.Path) },
         };
-        if (m.Updates.IsReady) entries.Add(new() { Title = "Restart to update", Action = m.Updates.RestartToUpdate });
+        if (m.Updates.IsReady) entries.Add(new() { Title = "Restart to update", Action = () => { Stop(); m.Updates.RestartToUpdate(); } });
         entries.Add(new() { Title = "Quit SolreDex", Action = Quit });
         return entries;
     }
