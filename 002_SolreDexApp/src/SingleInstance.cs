@@ -14,7 +14,11 @@ public static class SingleInstance
     /// instance.
     /// </summary>
     private const string MutexName = @"Local\SolreDex.SingleInstance";
-    private const string PipeName = "SolreDex.Activation";
+    /// <summary>
+    /// Scoped to the session as the mutex is, and open to this user alone, so another session's
+    /// instance neither blocks this one's server nor receives its links.
+    /// </summary>
+    private static readonly string PipeName = "SolreDex.Activation." + System.Diagnostics.Process.GetCurrentProcess().SessionId;
     private static Mutex? _mutex;
 
     public static event Action<string>? UrlReceived;
@@ -45,7 +49,7 @@ public static class SingleInstance
         if (urls.Count == 0) urls.Add("solredex://show");
         try
         {
-            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out, PipeOptions.CurrentUserOnly);
             // Waits up to 2000 ms for the server. A timeout lands in the catch below.
             pipe.Connect(2000);
             // Newline-joined to match the server's split on '\n'.
@@ -71,7 +75,7 @@ public static class SingleInstance
                     // Single-instance pipe, recreated per connection, so clients are served one at
                     // a time.
                     using var pipe = new NamedPipeServerStream(
-                        PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.None);
+                        PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.CurrentUserOnly);
                     pipe.WaitForConnection();
                     using var reader = new StreamReader(pipe, Encoding.UTF8);
                     // ReadToEnd returns when the client closes, so one connection is one message.

@@ -22,6 +22,9 @@ public class AppTests
         string? TrayRow() => ((NativeMenuItem)TrayIcon.GetIcons(app)![0].Menu!.Items[1]).Header;
         app.Prompter.Hide();
         Assert.Equal("Show prompter", TrayRow());
+        // Another session's instance listening under the machine-wide name neither blocks this
+        // session's server nor receives its link.
+        using var otherSession = new System.IO.Pipes.NamedPipeServerStream("SolreDex.Activation", System.IO.Pipes.PipeDirection.In);
         Assert.True(SingleInstance.TryAcquire([]));
         Assert.False(SingleInstance.TryAcquire(["solredex://show"]));
         for (int i = 0; i < 50 && !app.Prompter.IsVisible; i++) { Thread.Sleep(20); TestApp.Run(); }
