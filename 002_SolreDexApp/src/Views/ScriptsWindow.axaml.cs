@@ -55,8 +55,8 @@ public partial class ScriptsWindow : Window
 
         // Any library change rebuilds both panes; the Sync guards inside keep that rebuild from
         // firing UpdateActive or a selection change in return.
-        _m.Library.Changed += () => { RefreshList(); RefreshEditor(); };
-        _m.Library.PropertyChanged += (_, e) =>
+        Action changed = () => { RefreshList(); RefreshEditor(); };
+        System.ComponentModel.PropertyChangedEventHandler activeMoved = (_, e) =>
         {
             if (e.PropertyName == nameof(LibraryStore.ActiveScriptId))
             {
@@ -66,6 +66,10 @@ public partial class ScriptsWindow : Window
                 RefreshEditor();
             }
         };
+        _m.Library.Changed += changed;
+        _m.Library.PropertyChanged += activeMoved;
+        // The library outlives this window, so a closed window lets go of it.
+        Closed += (_, _) => { _m.Library.Changed -= changed; _m.Library.PropertyChanged -= activeMoved; };
 
         // List ←→ library.
         ScriptsList.SelectionChanged += (_, _) =>
