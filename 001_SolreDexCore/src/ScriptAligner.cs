@@ -86,7 +86,9 @@ public sealed class ScriptAligner
                 // A CJK character is one char long, so its End is i + 1.
                 tokens.Add(new Token(ch.ToString(), i + 1));
             }
-            else if (char.IsLetterOrDigit(ch) || ch is '\'' or '’')
+            // A surrogate pair is tested as the one character it encodes, at its high half and
+            // again at its low half, so both halves join the word.
+            else if (char.IsLetterOrDigit(text, i) || char.IsLowSurrogate(ch) && i > 0 && char.IsLetterOrDigit(text, i - 1) || ch is '\'' or '’')
             {
                 current.Append(ch);
             }
