@@ -77,7 +77,7 @@ public sealed class LicenseException : Exception
     /// <summary>
     /// The message is fixed from the kind, so callers can show it as is.
     /// </summary>
-    public LicenseException(LicenseError kind) : base(Describe(kind)) => Kind = kind!;
+    public LicenseException(LicenseError kind) : base(Describe(kind)) => Kind = kind;
 
     public static string Describe(LicenseError kind) => kind switch
     {

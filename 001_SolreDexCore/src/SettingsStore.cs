@@ -11,7 +11,7 @@ public sealed class SettingsStore : ObservableObject
     static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
 
     readonly string _path;
-    Values _v = new();
+    Values _values = new();
 
     /// <summary>What is written to disk; missing fields keep their defaults.</summary>
     sealed record Values
@@ -36,27 +36,27 @@ public sealed class SettingsStore : ObservableObject
         try
         {
             if (File.Exists(path))
-                _v = JsonSerializer.Deserialize<Values>(File.ReadAllText(path), Json) ?? new();
+                _values = JsonSerializer.Deserialize<Values>(File.ReadAllText(path), Json) ?? new();
         }
         catch (JsonException) { }
     }
 
-    public bool SlideSync { get => _v.SlideSync; set => Change(_v.SlideSync, value, _v with { SlideSync = value }); }
-    public double TextSize { get => _v.TextSize; set => Change(_v.TextSize, value, _v with { TextSize = value }); }
-    public string TextColor { get => _v.TextColor; set => Change(_v.TextColor, value, _v with { TextColor = value }); }
-    public double PanelOpacity { get => _v.PanelOpacity; set => Change(_v.PanelOpacity, value, _v with { PanelOpacity = value }); }
-    public double Speed { get => _v.Speed; set => Change(_v.Speed, value, _v with { Speed = value }); }
-    public bool VoiceFollow { get => _v.VoiceFollow; set => Change(_v.VoiceFollow, value, _v with { VoiceFollow = value }); }
-    public string SpeechLanguage { get => _v.SpeechLanguage; set => Change(_v.SpeechLanguage, value, _v with { SpeechLanguage = value }); }
-    public bool HideFromCapture { get => _v.HideFromCapture; set => Change(_v.HideFromCapture, value, _v with { HideFromCapture = value }); }
-    public string? LicenseKey { get => _v.LicenseKey; set => Change(_v.LicenseKey, value, _v with { LicenseKey = value }); }
-    public string? ActivationToken { get => _v.ActivationToken; set => Change(_v.ActivationToken, value, _v with { ActivationToken = value }); }
+    public bool SlideSync { get => _values.SlideSync; set => Change(_values.SlideSync, value, _values with { SlideSync = value }); }
+    public double TextSize { get => _values.TextSize; set => Change(_values.TextSize, value, _values with { TextSize = value }); }
+    public string TextColor { get => _values.TextColor; set => Change(_values.TextColor, value, _values with { TextColor = value }); }
+    public double PanelOpacity { get => _values.PanelOpacity; set => Change(_values.PanelOpacity, value, _values with { PanelOpacity = value }); }
+    public double Speed { get => _values.Speed; set => Change(_values.Speed, value, _values with { Speed = value }); }
+    public bool VoiceFollow { get => _values.VoiceFollow; set => Change(_values.VoiceFollow, value, _values with { VoiceFollow = value }); }
+    public string SpeechLanguage { get => _values.SpeechLanguage; set => Change(_values.SpeechLanguage, value, _values with { SpeechLanguage = value }); }
+    public bool HideFromCapture { get => _values.HideFromCapture; set => Change(_values.HideFromCapture, value, _values with { HideFromCapture = value }); }
+    public string? LicenseKey { get => _values.LicenseKey; set => Change(_values.LicenseKey, value, _values with { LicenseKey = value }); }
+    public string? ActivationToken { get => _values.ActivationToken; set => Change(_values.ActivationToken, value, _values with { ActivationToken = value }); }
 
     void Change<T>(T old, T value, Values next, [CallerMemberName] string name = null!)
     {
         if (EqualityComparer<T>.Default.Equals(old, value)) return;
-        _v = next;
-        AtomicFile.Write(_path, JsonSerializer.Serialize(_v, Json));
+        _values = next;
+        AtomicFile.Write(_path, JsonSerializer.Serialize(_values, Json));
         Raise(name);
     }
 }
