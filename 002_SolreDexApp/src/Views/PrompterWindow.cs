@@ -14,7 +14,7 @@ namespace SolreDex.App.Views;
 
 /// <summary>
 /// The prompter: the active script scrolling behind a small, frameless, always-on-top panel.
-/// Its controls are built in Generated.axsg.cs; this half joins each one to its job.
+/// Its controls are built in PrompterWindow.Tree.cs; this half joins each one to its job.
 /// </summary>
 public partial class PrompterWindow : Window
 {
