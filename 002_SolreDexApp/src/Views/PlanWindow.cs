@@ -9,52 +9,52 @@ namespace SolreDex.App.Views;
 
 public partial class PlanWindow : Window
 {
-    private readonly AppModels _m;
+    private readonly AppModels _models;
 
     public PlanWindow(AppModels models)
     {
-        _m = models;
+        _models = models;
         InitializeComponent();
         Icon = Branding.WindowIcon;
         Logo.Source = Branding.AppIcon;
 
-        var prices = _m.Plan.Prices;
+        var prices = _models.Plan.Prices;
         MonthlyPrice.Text = ProPrices.Format(prices.Monthly);
         MonthlyNote.Text = ProPrices.Format(prices.FirstMonth) + " for your first month";
         YearlyPrice.Text = ProPrices.Format(prices.Yearly);
         YearlyBadge.Text = $"Save {prices.YearlySavingsPercent}%";
         LifetimePrice.Text = ProPrices.Format(prices.Lifetime);
 
-        MonthlyButton.Click += (_, _) => _m.Plan.Buy(ProPlan.Monthly);
-        YearlyButton.Click += (_, _) => _m.Plan.Buy(ProPlan.Yearly);
-        LifetimeButton.Click += (_, _) => _m.Plan.Buy(ProPlan.Lifetime);
+        MonthlyButton.Click += (_, _) => _models.Plan.Buy(ProPlan.Monthly);
+        YearlyButton.Click += (_, _) => _models.Plan.Buy(ProPlan.Yearly);
+        LifetimeButton.Click += (_, _) => _models.Plan.Buy(ProPlan.Lifetime);
         ActivateButton.Click += (_, _) => ActivateKey();
         KeyBox.KeyDown += (_, e) => { if (e.Key == Key.Enter) ActivateKey(); };
         // Activate starts disabled in XAML and is only enabled once the box has non-blank text.
         KeyBox.TextChanged += (_, _) => ActivateButton.IsEnabled = !string.IsNullOrWhiteSpace(KeyBox.Text);
-        RetryButton.Click += (_, _) => _m.Plan.RetryActivation();
-        ManageButton.Click += (_, _) => _m.Plan.ManageSubscription();
+        RetryButton.Click += (_, _) => _models.Plan.RetryActivation();
+        ManageButton.Click += (_, _) => _models.Plan.ManageSubscription();
         RemoveKeyButton.Click += async (_, _) =>
         {
             var choice = await Dialogs.ShowAsync(
                 this,
                 "Remove this key?",
-                _m.Plan.IsPro
-                    ? $"Pro turns off on this PC, back to {_m.Plan.FreeMinutes} free minutes a month. The key stays yours — paste it again any time."
+                _models.Plan.IsPro
+                    ? $"Pro turns off on this PC, back to {_models.Plan.FreeMinutes} free minutes a month. The key stays yours — paste it again any time."
                     : "The key stays yours — paste it again any time.",
                 new[] { "Remove", "Keep" });
             // Index 0 is "Remove"; "Keep" or closing the dialog any other way leaves the key in
             // place.
             if (choice == 0)
             {
-                _m.Plan.RemoveKey();
+                _models.Plan.RemoveKey();
             }
         };
 
-        _m.Plan.PropertyChanged += OnPlanChanged;
+        _models.Plan.PropertyChanged += OnPlanChanged;
         // Unhooks on close so the long-lived plan model holds no reference to this window and
         // never calls Sync on a closed one.
-        Closed += (_, _) => _m.Plan.PropertyChanged -= OnPlanChanged;
+        Closed += (_, _) => _models.Plan.PropertyChanged -= OnPlanChanged;
 
         // Sync runs once here because the handler only fires on later changes; without it the
         // window opens showing the XAML placeholder text.
@@ -72,7 +72,7 @@ public partial class PlanWindow : Window
         }
         // The box is cleared only on success, so a rejected key stays in place for the user to
         // correct.
-        if (_m.Plan.Activate(text))
+        if (_models.Plan.Activate(text))
         {
             KeyBox.Text = "";
         }
@@ -85,7 +85,7 @@ public partial class PlanWindow : Window
 
     private void Sync()
     {
-        var plan = _m.Plan;
+        var plan = _models.Plan;
 
         HeaderTitle.Text = plan.IsPro ? "SolreDex " + (plan.LicenseInfo?.PlanName ?? "Pro") : "SolreDex Free";
         HeaderSubtitle.Text = plan.IsPro switch

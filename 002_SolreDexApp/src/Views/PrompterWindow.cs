@@ -31,7 +31,7 @@ public partial class PrompterWindow : Window
     private static readonly IBrush Blue = new SolidColorBrush(Color.FromRgb(100, 180, 255));
     private static readonly IBrush Dim = new SolidColorBrush(Color.FromArgb(128, 255, 255, 255));
 
-    private readonly AppModels _m;
+    private readonly AppModels _models;
 
     /// <summary>Moves the text without a layout pass: re-arranging a long text on every tick
     /// keeps the UI thread from input.</summary>
@@ -43,13 +43,13 @@ public partial class PrompterWindow : Window
 
     public PrompterWindow(AppModels models)
     {
-        _m = models;
+        _models = models;
         Populate(null!, this);
         Icon = Branding.WindowIcon;
         ScriptText.RenderTransform = _scroll;
 
-        var engine = _m.Engine;
-        var settings = _m.Settings;
+        var engine = _models.Engine;
+        var settings = _models.Settings;
 
         PlayButton.Click += (_, _) => engine.TogglePlay();
         ScriptsButton.Click += (_, _) => ScriptsRequested?.Invoke();
@@ -58,11 +58,11 @@ public partial class PrompterWindow : Window
         StyleButton.Click += (_, _) => ToggleStyleStrip();
         CountdownChip.Click += (_, _) => PlanRequested?.Invoke();
         SeeProButton.Click += (_, _) => PlanRequested?.Invoke();
-        PlanNoticeClose.Click += (_, _) => { _dismissedSpent = !_m.Plan.Plan.CanStart; SyncPlan(); };
-        ShareNoticeClose.Click += (_, _) => { _dismissedShareApp = _m.Presentation.Snapshot.SharingApp; SyncShare(); };
-        StatusLabel.Tapped += (_, _) => { if (_m.Words.Status == WordTracker.TrackerStatus.Unavailable) _m.Words.Retry(); };
-        PrevSlideButton.Click += (_, _) => StepSlide(_m.Deck.PreviousSlide);
-        NextSlideButton.Click += (_, _) => StepSlide(_m.Deck.NextSlide);
+        PlanNoticeClose.Click += (_, _) => { _dismissedSpent = !_models.Plan.Plan.CanStart; SyncPlan(); };
+        ShareNoticeClose.Click += (_, _) => { _dismissedShareApp = _models.Presentation.Snapshot.SharingApp; SyncShare(); };
+        StatusLabel.Tapped += (_, _) => { if (_models.Words.Status == WordTracker.TrackerStatus.Unavailable) _models.Words.Retry(); };
+        PrevSlideButton.Click += (_, _) => StepSlide(_models.Deck.PreviousSlide);
+        NextSlideButton.Click += (_, _) => StepSlide(_models.Deck.NextSlide);
 
         // The style strip: size, colour and panel opacity, saved as they change.
         StyleSizeSlider.Value = settings.TextSize;
@@ -109,27 +109,27 @@ public partial class PrompterWindow : Window
             SyncRun();
             if (e.PropertyName == nameof(SettingsStore.HideFromCapture)) ApplyStealth();
         };
-        _m.Deck.PropertyChanged += (_, e) =>
+        _models.Deck.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(DeckController.SlideChangeToken)) engine.BackToTop();
-            if (e.PropertyName == nameof(DeckController.PromptText)) ScriptText.Text = _m.Deck.PromptText;
+            if (e.PropertyName == nameof(DeckController.PromptText)) ScriptText.Text = _models.Deck.PromptText;
             SyncSlides();
         };
-        _m.Plan.PropertyChanged += (_, _) => SyncPlan();
-        _m.Presentation.PropertyChanged += (_, _) => SyncShare();
-        _m.Voice.PropertyChanged += (_, _) => SyncLevel();
-        _m.Words.StatusChanged += (_, _) => Dispatcher.UIThread.Post(SyncRun);
-        _m.Words.Position += index => Dispatcher.UIThread.Post(() => FollowWord(index));
+        _models.Plan.PropertyChanged += (_, _) => SyncPlan();
+        _models.Presentation.PropertyChanged += (_, _) => SyncShare();
+        _models.Voice.PropertyChanged += (_, _) => SyncLevel();
+        _models.Words.StatusChanged += (_, _) => Dispatcher.UIThread.Post(SyncRun);
+        _models.Words.Position += index => Dispatcher.UIThread.Post(() => FollowWord(index));
 
         PropertyChanged += (_, e) =>
         {
-            if (e.Property == IsVisibleProperty) _m.Voice.PrompterVisible = IsVisible;
+            if (e.Property == IsVisibleProperty) _models.Voice.PrompterVisible = IsVisible;
         };
         Opened += (_, _) => ApplyStealth();
         // Placed once; after that the window stays where the speaker drags it.
         Opened += (_, _) => { if (!_placed) PlaceAtTop(); _placed = true; };
 
-        ScriptText.Text = _m.Deck.PromptText;
+        ScriptText.Text = _models.Deck.PromptText;
         SyncStyle();
         SyncRun();
         SyncSlides();
@@ -222,7 +222,7 @@ public partial class PrompterWindow : Window
         bool open = !StyleStrip.IsVisible;
         StyleStrip.IsVisible = open;
         StyleButton.Classes.Set("selected", open);
-        _m.Voice.SettingsOpen = open;
+        _models.Voice.SettingsOpen = open;
     }
 
     private void Reveal(bool shown)
@@ -237,7 +237,7 @@ public partial class PrompterWindow : Window
     /// <summary>During a live slideshow, stepping by hand holds the slide until the next live change.</summary>
     private void StepSlide(Action step)
     {
-        if (_m.Deck.SyncState == SyncState.Live) _m.Deck.FollowBlocked = true;
+        if (_models.Deck.SyncState == SyncState.Live) _models.Deck.FollowBlocked = true;
         step();
     }
 
@@ -247,18 +247,18 @@ public partial class PrompterWindow : Window
         var text = ScriptText.Text ?? "";
         if (index < 0 || index > text.Length) return;
         var at = ScriptText.TextLayout.HitTestTextPosition(Math.Max(0, index - 1));
-        _m.Engine.FollowTo(at.Top);
+        _models.Engine.FollowTo(at.Top);
     }
 
     private void Layout()
     {
         ScriptText.Width = Math.Max(40, TextCanvas.Bounds.Width - 56);
         // The run stops once the last line has reached the reading line.
-        _m.Engine.Extent = Math.Max(1, ScriptText.Bounds.Height - ScriptText.FontSize * 1.4);
+        _models.Engine.Extent = Math.Max(1, ScriptText.Bounds.Height - ScriptText.FontSize * 1.4);
         Place();
     }
 
-    private void Place() => _scroll.Y = TextCanvas.Bounds.Height * ReadingLine - _m.Engine.Offset;
+    private void Place() => _scroll.Y = TextCanvas.Bounds.Height * ReadingLine - _models.Engine.Offset;
 
     private void PlaceAtTop()
     {
@@ -269,19 +269,19 @@ public partial class PrompterWindow : Window
 
     private void ApplyStealth()
     {
-        bool hide = _m.Settings.HideFromCapture;
+        bool hide = _models.Settings.HideFromCapture;
 #if DEBUG
         // A debug build stays visible in recordings, and says so.
         hide = false;
         DebugBadge.IsVisible = true;
 #endif
-        _stealthApplied = _m.Platform.Stealth.Apply(this, hide) && hide;
+        _stealthApplied = _models.Platform.Stealth.Apply(this, hide) && hide;
         SyncShare();
     }
 
     private void SyncStyle()
     {
-        var s = _m.Settings;
+        var s = _models.Settings;
         ScriptText.FontSize = s.TextSize;
         ScriptText.Foreground = Avalonia.Media.Brush.Parse(s.TextColor);
         Backdrop.Opacity = s.PanelOpacity;
@@ -291,14 +291,14 @@ public partial class PrompterWindow : Window
 
     private void SyncRun()
     {
-        var engine = _m.Engine;
+        var engine = _models.Engine;
         CountdownOverlay.IsVisible = engine.Countdown > 0;
         CountdownText.Text = engine.Countdown.ToString();
         PlayIcon.IsVisible = !engine.IsPlaying;
         PauseIcon.IsVisible = engine.IsPlaying;
         ToolTip.SetTip(PlayButton, (engine.IsPlaying ? "Pause" : "Start scrolling") + "  (" + HotKeyGestures.Text(HotKey.TogglePlay) + ")");
 
-        (string label, IBrush dot) = (engine.IsPlaying, _m.Settings.VoiceFollow, _m.Words.Status) switch
+        (string label, IBrush dot) = (engine.IsPlaying, _models.Settings.VoiceFollow, _models.Words.Status) switch
         {
             (false, _, _) => ("paused", Orange),
             (true, _, _) when engine.Countdown > 0 => ("starting", Orange),
@@ -314,7 +314,7 @@ public partial class PrompterWindow : Window
 
     private void SyncSlides()
     {
-        var deck = _m.Deck;
+        var deck = _models.Deck;
         SlideChip.IsVisible = deck.TrackingActive;
         SlideCounter.Text = $"{deck.DisplayIndex + 1}/{deck.SlideCount}";
         PrevSlideButton.IsEnabled = deck.DisplayIndex > 0;
@@ -328,7 +328,7 @@ public partial class PrompterWindow : Window
 
     private void SyncPlan()
     {
-        var plan = _m.Plan;
+        var plan = _models.Plan;
         CountdownChip.IsVisible = plan.Plan.CountdownMinutes is not null;
         CountdownChipText.Text = $"{plan.Plan.CountdownMinutes} min left";
         var notice = plan.Notice;
@@ -339,7 +339,7 @@ public partial class PrompterWindow : Window
 
     private void SyncShare()
     {
-        var app = _m.Presentation.Snapshot.SharingApp;
+        var app = _models.Presentation.Snapshot.SharingApp;
         ShareNotice.IsVisible = app is not null && app != _dismissedShareApp;
         ShareNoticeText.Text = _stealthApplied
             ? $"{app} is running. SolreDex is hidden from its screen sharing and recordings."
@@ -348,8 +348,8 @@ public partial class PrompterWindow : Window
 
     private void SyncLevel()
     {
-        LevelBeam.IsVisible = _m.Voice.Need != MicDemand.Need.Off;
-        double level = _m.Voice.Level;
+        LevelBeam.IsVisible = _models.Voice.Need != MicDemand.Need.Off;
+        double level = _models.Voice.Level;
         for (int i = 0; i < LevelBeam.Children.Count; i++)
         {
             double lit = Math.Clamp(level * LevelBeam.Children.Count - i, 0, 1);

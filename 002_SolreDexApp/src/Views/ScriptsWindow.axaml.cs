@@ -16,7 +16,7 @@ namespace SolreDex.App.Views;
 /// </summary>
 public partial class ScriptsWindow : Window
 {
-    private readonly AppModels _m;
+    private readonly AppModels _models;
     /// <summary>
     /// Counter rather than flag because Sync calls nest: RefreshList runs SelectActive inside its
     /// own Sync, and a bool would be cleared by the inner call while the outer one is still writing
@@ -46,7 +46,7 @@ public partial class ScriptsWindow : Window
 
     public ScriptsWindow(AppModels models)
     {
-        _m = models;
+        _models = models;
         InitializeComponent();
         Icon = Branding.WindowIcon;
 
@@ -66,10 +66,10 @@ public partial class ScriptsWindow : Window
                 RefreshEditor();
             }
         };
-        _m.Library.Changed += changed;
-        _m.Library.PropertyChanged += activeMoved;
+        _models.Library.Changed += changed;
+        _models.Library.PropertyChanged += activeMoved;
         // The library outlives this window, so a closed window lets go of it.
-        Closed += (_, _) => { _m.Library.Changed -= changed; _m.Library.PropertyChanged -= activeMoved; };
+        Closed += (_, _) => { _models.Library.Changed -= changed; _models.Library.PropertyChanged -= activeMoved; };
 
         // List ←→ library.
         ScriptsList.SelectionChanged += (_, _) =>
@@ -80,9 +80,9 @@ public partial class ScriptsWindow : Window
             }
             // Skips reassigning when the row is already active, and ignores a null selection so
             // clearing the list never clears the active script.
-            if (ScriptsList.SelectedItem is Row r && r.Id != _m.Library.ActiveScriptId)
+            if (ScriptsList.SelectedItem is Row r && r.Id != _models.Library.ActiveScriptId)
             {
-                _m.Library.ActiveScriptId = r.Id;
+                _models.Library.ActiveScriptId = r.Id;
             }
         };
 
@@ -94,7 +94,7 @@ public partial class ScriptsWindow : Window
                 return;
             }
             // Null for the body means "leave it as is"; only the title is passed on.
-            _m.Library.UpdateActive(TitleBox.Text ?? "", null);
+            _models.Library.UpdateActive(TitleBox.Text ?? "", null);
         };
         BodyBox.TextChanged += (_, _) =>
         {
@@ -105,16 +105,16 @@ public partial class ScriptsWindow : Window
             var typed = BodyBox.Text ?? "";
             // Typing that lands back on the stored text persists nothing, but the count still
             // refreshes.
-            if (typed == _m.Library.ActiveBody)
+            if (typed == _models.Library.ActiveBody)
             {
                 // already what the library holds — nothing to persist
                 UpdateWordCount();
                 return;
             }
-            _m.Library.UpdateActive(null, typed);
+            _models.Library.UpdateActive(null, typed);
             // Imported decks pin their body: the library ignores the edit. Put the pinned
             // text back rather than let the editor show words that were never saved.
-            var kept = _m.Library.ActiveBody;
+            var kept = _models.Library.ActiveBody;
             // Compared after UpdateActive because only the library decides whether the edit stuck;
             // writing the pinned text inside Sync keeps this handler from running again on it.
             if (BodyBox.Text != kept)
@@ -161,7 +161,7 @@ public partial class ScriptsWindow : Window
 
     private void AddScript()
     {
-        _m.Library.AddScript();
+        _models.Library.AddScript();
         // Focus and select the title so the speaker can start typing a name right away over
         // whatever title the library gave it.
         TitleBox.Focus();
@@ -182,7 +182,7 @@ public partial class ScriptsWindow : Window
     /// the button or their key, once in a sheet that names what will go.</summary>
     private async System.Threading.Tasks.Task ConfirmDeleteActiveAsync()
     {
-        if (_m.Library.ActiveScriptId is { } id)
+        if (_models.Library.ActiveScriptId is { } id)
         {
             await ConfirmDeleteAsync(id);
         }
@@ -192,12 +192,12 @@ public partial class ScriptsWindow : Window
     {
         // The last remaining script is never deleted; the Delete button is disabled for the same
         // count in RefreshList.
-        if (_m.Library.Scripts.Count <= 1)
+        if (_models.Library.Scripts.Count <= 1)
         {
             return;
         }
         // The id may be gone if the library changed while the menu was open; nothing happens then.
-        var script = _m.Library.Scripts.FirstOrDefault(s => s.Id == id);
+        var script = _models.Library.Scripts.FirstOrDefault(s => s.Id == id);
         if (script is null)
         {
             return;
@@ -210,7 +210,7 @@ public partial class ScriptsWindow : Window
         // script.
         if (await Dialogs.ShowAsync(this, $"Delete “{title}”?", detail, new[] { "Delete", "Cancel" }) == 0)
         {
-            _m.Library.Delete(id);
+            _models.Library.Delete(id);
         }
     }
 
@@ -220,7 +220,7 @@ public partial class ScriptsWindow : Window
     {
         Sync(() =>
         {
-            var rows = _m.Library.Scripts.Select(s =>
+            var rows = _models.Library.Scripts.Select(s =>
             {
                 var when = s.UpdatedAt.ToLocalTime();
                 // Local time in the current culture, e.g. "Mar 4, 14:05", followed by " · 12
@@ -239,9 +239,9 @@ public partial class ScriptsWindow : Window
 
             // Kept in step with the guard in ConfirmDeleteAsync: at least two scripts are needed
             // before delete is offered.
-            DeleteButton.IsEnabled = _m.Library.Scripts.Count > 1;
+            DeleteButton.IsEnabled = _models.Library.Scripts.Count > 1;
             // The deck slot is offered only while no deck has been imported yet.
-            DeckSlot.IsVisible = !_m.Library.Scripts.Any(s => s.IsDeck);
+            DeckSlot.IsVisible = !_models.Library.Scripts.Any(s => s.IsDeck);
         });
     }
 
@@ -251,7 +251,7 @@ public partial class ScriptsWindow : Window
         {
             if (ScriptsList.ItemsSource is IEnumerable<Row> rows)
             {
-                ScriptsList.SelectedItem = rows.FirstOrDefault(r => r.Id == _m.Library.ActiveScriptId);
+                ScriptsList.SelectedItem = rows.FirstOrDefault(r => r.Id == _models.Library.ActiveScriptId);
             }
         });
     }
@@ -260,7 +260,7 @@ public partial class ScriptsWindow : Window
     {
         Sync(() =>
         {
-            var script = _m.Library.ActiveScript;
+            var script = _models.Library.ActiveScript;
             // Text is set only when it differs, so a refresh triggered by the speaker's own typing
             // doesn't reset the caret.
             if (TitleBox.Text != (script?.Title ?? ""))
@@ -289,7 +289,7 @@ public partial class ScriptsWindow : Window
     {
         // Counts the stored body, not the editor text, so the figure always matches what was
         // saved.
-        var n = WordCounter.Count(_m.Library.ActiveScript?.Body ?? "");
+        var n = WordCounter.Count(_models.Library.ActiveScript?.Body ?? "");
         WordCountText.Text = $"{WordCounter.Formatted(n)} words";
     }
 
@@ -319,10 +319,10 @@ public partial class ScriptsWindow : Window
         }
         try
         {
-            var id = _m.Library.ImportPptx(path);
+            var id = _models.Library.ImportPptx(path);
             // Decks without slides count as an empty list, which leads to the "No speaker notes"
             // message below.
-            var imported = _m.Library.Scripts.First(s => s.Id == id).Slides ?? new List<SlideNote>();
+            var imported = _models.Library.Scripts.First(s => s.Id == id).Slides ?? new List<SlideNote>();
             AppLog.Write("SolreDex IMPORT_PPTX ok slides={0} file={1}", imported.Count, System.IO.Path.GetFileName(path));
 
             // A deck with no notes on any slide is a legitimate file, but worth saying so.
@@ -350,7 +350,7 @@ public partial class ScriptsWindow : Window
     /// when the presentation has unsaved changes.</summary>
     private async System.Threading.Tasks.Task ImportOpenPowerPointAsync()
     {
-        var ppt = _m.Platform.PowerPoint;
+        var ppt = _models.Platform.PowerPoint;
         if (!ppt.IsRunning)
         {
             await Dialogs.MessageAsync(this, "Import failed",
@@ -381,7 +381,7 @@ public partial class ScriptsWindow : Window
         {
             try
             {
-                _m.Library.ImportPptx(deck.LocalPath, source: "PowerPoint");
+                _models.Library.ImportPptx(deck.LocalPath, source: "PowerPoint");
             }
             catch (Exception ex)
             {
@@ -401,7 +401,7 @@ public partial class ScriptsWindow : Window
                     "That PowerPoint presentation has no speaker notes on any slide.");
                 return;
             }
-            _m.Library.AddDeck(System.IO.Path.GetFileNameWithoutExtension(deck.Name), notes, source: "PowerPoint", deckPath: deck.LocalPath);
+            _models.Library.AddDeck(System.IO.Path.GetFileNameWithoutExtension(deck.Name), notes, source: "PowerPoint", deckPath: deck.LocalPath);
             AppLog.Write("SolreDex IMPORT_PPT ok (live) slides={0} doc={1}", notes.Count, deck.Name);
         }
         catch (Exception ex)
@@ -412,7 +412,7 @@ public partial class ScriptsWindow : Window
             {
                 try
                 {
-                    _m.Library.ImportPptx(deck.LocalPath, source: "PowerPoint");
+                    _models.Library.ImportPptx(deck.LocalPath, source: "PowerPoint");
                     AppLog.Write("SolreDex IMPORT_PPT live read failed ({0}); used saved file", ex.Message);
                     await Dialogs.MessageAsync(this, "Imported the saved copy",
                         "PowerPoint has unsaved changes, so the notes came from the last saved copy. Save the presentation and import again to include them.");
