@@ -105,7 +105,7 @@ public partial class PlanWindow : Window
             UsageBar.Value = plan.LeftFraction;
             // A null SecondsLeft counts as 1, which still falls at or under 300, so it shows
             // orange too, as does anything from five minutes (300 s) down.
-            UsageBar.Foreground = (plan.SecondsLeft ?? 1) <= 300 ? Orange : Branding.Accent;
+            UsageBar.Foreground = (plan.SecondsLeft ?? 1) <= MinutesPlan.CountdownSeconds ? Orange : Branding.Accent;
             MinutesText.Text = plan.MinutesText;
             UsageCaption.Text = "Time counts only while the script moves. The last five minutes count down in the prompter, and it stops at zero.";
         }

@@ -67,7 +67,7 @@ namespace SolreDex.App.Views
             // window has to be handled by the window's own code.
             window.SystemDecorations = SystemDecorations.None;
             window.TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            window.Background = Brush(16777215u);
+            window.Background = Brushes.Transparent;
             window.Topmost = true;
             window.ShowInTaskbar = false;
             // Showing the window does not activate it, so the prompter appearing does not take
@@ -86,7 +86,7 @@ namespace SolreDex.App.Views
             var backdrop = Named(nameScope, "Backdrop", new Border
             {
                 CornerRadius = new CornerRadius(16),
-                Background = Brush(4278190080u),
+                Background = Brushes.Black,
                 Opacity = 0.72
             });
 
@@ -105,8 +105,8 @@ namespace SolreDex.App.Views
                     GradientStops =
                     {
                         new GradientStop(Color.FromUInt32(0u), 0),
-                        new GradientStop(Color.FromUInt32(4278190080u), 0.1),
-                        new GradientStop(Color.FromUInt32(4278190080u), 0.82),
+                        new GradientStop(Colors.Black, 0.1),
+                        new GradientStop(Colors.Black, 0.82),
                         new GradientStop(Color.FromUInt32(0u), 1)
                     }
                 },
@@ -270,10 +270,9 @@ namespace SolreDex.App.Views
                         {
                             new Avalonia.Animation.DoubleTransition
                             {
-                                // 1,500,000 ticks is 150 ms at 10,000 ticks per millisecond.
-                                // Opacity changes on the control group animate over that time.
+                                // Opacity changes on the control group animate over 150 ms.
                                 Property = Visual.OpacityProperty,
-                                Duration = TimeSpan.FromTicks(1500000L)
+                                Duration = TimeSpan.FromMilliseconds(150)
                             }
                         },
                         Children =
@@ -691,7 +690,7 @@ namespace SolreDex.App.Views
             // Reordering this list changes what covers what.
             window.Content = Named(nameScope, "Root", new Grid
             {
-                Background = Brush(16777215u),
+                Background = Brushes.Transparent,
                 Children =
                 {
                     backdrop,
@@ -753,7 +752,7 @@ namespace SolreDex.App.Views
                 Set(TemplatedControl.PaddingProperty, new Thickness(0)),
                 Set(Layoutable.MinHeightProperty, 0d),
                 Set(TemplatedControl.CornerRadiusProperty, new CornerRadius(10)),
-                Set(TemplatedControl.BackgroundProperty, Brush(16777215u)),
+                Set(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                 Set(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                 Set(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                 Set(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center));
@@ -783,12 +782,12 @@ namespace SolreDex.App.Views
                 Set(Layoutable.WidthProperty, 16d),
                 Set(Layoutable.HeightProperty, 16d),
                 Set(TemplatedControl.PaddingProperty, new Thickness(0)),
-                Set(TemplatedControl.BackgroundProperty, Brush(16777215u)),
+                Set(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                 Set(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                 Set(ContentControl.HorizontalContentAlignmentProperty, HorizontalAlignment.Center),
                 Set(ContentControl.VerticalContentAlignmentProperty, VerticalAlignment.Center));
             AddStyle(styles, x => x.OfType<Button>().Class("chip").Class(":pointerover").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
-                Set(ContentPresenter.BackgroundProperty, Brush(16777215u)));
+                Set(ContentPresenter.BackgroundProperty, Brushes.Transparent));
             AddStyle(styles, x => x.OfType<Button>().Class("chip").Descendant().OfType<Path>(),
                 Set(Shape.StrokeProperty, Brush(3439329279u)),
                 Set(Shape.StrokeThicknessProperty, 1.8),
@@ -799,16 +798,16 @@ namespace SolreDex.App.Views
             AddStyle(styles, x => x.OfType<Button>().Class("chip").Class(":disabled").Descendant().OfType<Path>(),
                 Set(Shape.StrokeProperty, Brush(1090519039u)));
             AddStyle(styles, x => x.OfType<Button>().Class("chip").Class(":disabled").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
-                Set(ContentPresenter.BackgroundProperty, Brush(16777215u)));
+                Set(ContentPresenter.BackgroundProperty, Brushes.Transparent));
 
             AddStyle(styles, x => x.OfType<Button>().Class("dismiss"),
                 Set(Layoutable.WidthProperty, 16d),
                 Set(Layoutable.HeightProperty, 16d),
                 Set(TemplatedControl.PaddingProperty, new Thickness(0)),
-                Set(TemplatedControl.BackgroundProperty, Brush(16777215u)),
+                Set(TemplatedControl.BackgroundProperty, Brushes.Transparent),
                 Set(TemplatedControl.BorderThicknessProperty, new Thickness(0)));
             AddStyle(styles, x => x.OfType<Button>().Class("dismiss").Class(":pointerover").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
-                Set(ContentPresenter.BackgroundProperty, Brush(16777215u)));
+                Set(ContentPresenter.BackgroundProperty, Brushes.Transparent));
             AddStyle(styles, x => x.OfType<Button>().Class("dismiss").Descendant().OfType<Path>(),
                 Set(Shape.StrokeProperty, Brush(2583691263u)),
                 Set(Shape.StrokeThicknessProperty, 1.6),
@@ -824,14 +823,14 @@ namespace SolreDex.App.Views
                 Set(TemplatedControl.CornerRadiusProperty, new CornerRadius(10)),
                 Set(TemplatedControl.BorderThicknessProperty, new Thickness(0)),
                 Set(TemplatedControl.BackgroundProperty, Brush(4281394841u)),
-                Set(TemplatedControl.ForegroundProperty, Brush(4278190080u)),
+                Set(TemplatedControl.ForegroundProperty, Brushes.Black),
                 Set(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center));
             AddStyle(styles, x => x.OfType<Button>().Class("seePro").Class(":pointerover").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
                 Set(ContentPresenter.BackgroundProperty, Brush(4283624361u)),
-                Set(ContentPresenter.ForegroundProperty, Brush(4278190080u)));
+                Set(ContentPresenter.ForegroundProperty, Brushes.Black));
             AddStyle(styles, x => x.OfType<Button>().Class("seePro").Class(":pressed").Template().OfType<ContentPresenter>().Name("PART_ContentPresenter"),
                 Set(ContentPresenter.BackgroundProperty, Brush(4280863109u)),
-                Set(ContentPresenter.ForegroundProperty, Brush(4278190080u)));
+                Set(ContentPresenter.ForegroundProperty, Brushes.Black));
 
             AddStyle(styles, x => x.OfType<Button>().Class("countdown"),
                 Set(TemplatedControl.PaddingProperty, new Thickness(8, 4, 8, 4)),
